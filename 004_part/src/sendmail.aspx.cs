@@ -130,7 +130,7 @@ public class sendmail : System.Web.UI.Page
 
     public static string GetWebVersionNumber()
     {
-        System.Reflection.Assembly appCodeAssembly = System.Reflection.Assembly.Load("App_Code.dll");
+        System.Reflection.Assembly appCodeAssembly = System.Reflection.Assembly.Load("App_Code");
         string version = appCodeAssembly.GetName().Version.ToString();
         return version.Split('.')[0] + "." + version.Split('.')[1];
     }

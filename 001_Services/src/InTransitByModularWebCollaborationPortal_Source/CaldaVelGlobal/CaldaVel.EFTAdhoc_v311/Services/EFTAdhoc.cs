@@ -812,7 +812,7 @@ namespace CaldaVel.EFTAdhoc.Services
             Boolean Success = false;
             Common.GlobalFunction.Log("START-> ValidateAccountState", Common.LogLevelTypes.Events);
 
-            int SettingsLevel = Common.Configuration.Adhoc.SettingsLevel;
+            string SettingsLevel = Common.Configuration.Adhoc.SettingsLevel;
 
             CaldaVel.EFTServices.Server Server = new CaldaVel.EFTServices.Server();
 
@@ -1071,7 +1071,7 @@ namespace CaldaVel.EFTAdhoc.Services
             {
                 Common.GlobalFunction.Log("START-> Create Temporary User", Common.LogLevelTypes.Events);
 
-                int SettingsLevel = Common.Configuration.Adhoc.SettingsLevel;
+                string SettingsLevel = Common.Configuration.Adhoc.SettingsLevel;
 
                 Common.GlobalFunction.Log(string.Format("   Creating EFT Temporary User for Setting level {0} on EFT Server...", Common.Configuration.Adhoc.SettingsLevel), Common.LogLevelTypes.Info);
 
