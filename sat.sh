@@ -1,10 +1,9 @@
 #!/usr/bin/env bash
-# CaldaVel Secure Ad Hoc Transfer: ./sat.sh build | test | start [PORT] | stop
+# CaldaVel Secure Ad Hoc Transfer: ./sat.sh build | test | start [PORT] | stop [PORT]
 # start serves the site on 127.0.0.1 through nginx and mono-fastcgi-server4 (default port 8080).
 set -euo pipefail
 ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 WEB="$ROOT/002_AppCode/src/web"
-RUN="$ROOT/.run"
 
 build() {
     cd "$ROOT"
@@ -18,7 +17,7 @@ build() {
 
 start() {
     local port="${1:-${SAT_PORT:-8080}}"
-    local fcgi=$((port + 1))
+    local fcgi=$((port + 1)) RUN="$ROOT/.run/$port"
     [ -f "$WEB/bin/CaldaVel.SAT.Web.dll" ] && [ -f "$WEB/jQuery/jQuery.js" ] || build
     mkdir -p "$RUN/tmp"
     [ -f "$WEB/App_Data/eftserver.xml" ] || cp "$WEB/App_Data/eftserver.seed.xml" "$WEB/App_Data/eftserver.xml"
@@ -62,6 +61,7 @@ CONF
 }
 
 stop() {
+    local RUN="$ROOT/.run/${1:-${SAT_PORT:-8080}}"
     [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -p "$RUN" -e "$RUN/nginx-error.log" -s stop 2>/dev/null || true
     [ -f "$RUN/fastcgi.pid" ] && kill -- "-$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
     rm -f "$RUN/nginx.pid" "$RUN/fastcgi.pid"
@@ -72,6 +72,6 @@ case "${1:-}" in
     build) build ;;
     test) build && dotnet test "$ROOT/tests/SAT.Tests/SAT.Tests.csproj" -nologo ;;
     start) start "${2:-}" ;;
-    stop) stop ;;
-    *) echo "usage: $0 build | test | start [PORT] | stop" >&2; exit 2 ;;
+    stop) stop "${2:-}" ;;
+    *) echo "usage: $0 build | test | start [PORT] | stop [PORT]" >&2; exit 2 ;;
 esac
