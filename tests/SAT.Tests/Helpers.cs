@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Xml.Linq;
@@ -19,6 +20,25 @@ namespace SAT.Tests
     /// <summary>The test process's own SAT: its settings (app.config), the EFT stand-in's data file and the mail pickup folder.</summary>
     public static class Local
     {
+        static Local()
+        {
+            // Mono: System.Web's first use outside ASP.NET (HttpUtility) swaps in the web configuration system, which reads
+            // only machine.config in a test process. Put the process's own configuration back once that has happened.
+            ConfigurationManager.GetSection("satConfiguration");
+            OwnConfiguration = ConfigSystem.GetValue(null).GetType();
+            System.Web.HttpUtility.HtmlEncode("");
+            ReloadConfiguration();
+        }
+
+        private static readonly FieldInfo ConfigSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+        private static readonly Type OwnConfiguration;
+
+        /// <summary>A new configuration system reads the file again (Mono's RefreshSection doesn't).</summary>
+        private static void ReloadConfiguration()
+        {
+            ConfigSystem.SetValue(null, Activator.CreateInstance(OwnConfiguration, true));
+        }
+
         public static string Dir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
         public static string ServerFile { get { return Path.Combine(Dir, "eftserver.xml"); } }
         public static string MailFolder { get { return Path.Combine(Dir, "Mail"); } }
@@ -29,6 +49,9 @@ namespace SAT.Tests
             File.Copy(Path.Combine(Dir, "eftserver.seed.xml"), ServerFile, true);
             if (Directory.Exists(MailFolder)) Directory.Delete(MailFolder, true);
             Directory.CreateDirectory(MailFolder);
+            List<string> errors = new List<string>();
+            EFTAdhoc.TryConnect(ref errors);
+            Assert.Empty(errors);
         }
 
         public static XElement Server { get { return XDocument.Load(ServerFile).Root; } }
@@ -53,7 +76,7 @@ namespace SAT.Tests
             string old = (string)setting.Attribute("value");
             setting.SetAttributeValue("value", value);
             config.Save(file);
-            ConfigurationManager.RefreshSection("satConfiguration");
+            ReloadConfiguration();
             return old;
         }
 
