@@ -61,9 +61,14 @@ CONF
 }
 
 stop() {
-    local RUN="$ROOT/.run/${1:-${SAT_PORT:-8080}}"
+    local RUN="$ROOT/.run/${1:-${SAT_PORT:-8080}}" pid pids
+    pids=$(cat "$RUN/nginx.pid" "$RUN/fastcgi.pid" 2>/dev/null || true)
     [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -p "$RUN" -e "$RUN/nginx-error.log" -s stop 2>/dev/null || true
     [ -f "$RUN/fastcgi.pid" ] && kill -- "-$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
+    # Wait until both have let go of their ports.
+    for pid in $pids; do
+        for _ in $(seq 1 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
+    done
     rm -f "$RUN/nginx.pid" "$RUN/fastcgi.pid"
     echo "SAT stopped"
 }

@@ -173,6 +173,14 @@ namespace SAT.Tests
         {
             return Http.GetStringAsync(page).Result;
         }
+
+        /// <summary>Stops the site, makes the change and starts it again (Mono 6.8 can crash restarting in place after a web.config change).</summary>
+        public void Restart(Action change)
+        {
+            Run("stop", Port.ToString());
+            change();
+            Assert.Equal(0, Run("start", Port.ToString()));
+        }
     }
 
     [CollectionDefinition("site")]

@@ -198,6 +198,38 @@ namespace SAT.Tests
             Assert.True(new FileInfo(log).Length > before);
         }
 
+        [Fact]
+        public void SendPageGoesToTheErrorPages()
+        {
+            string config = Path.Combine(SiteFixture.Web, "web.config"), original = File.ReadAllText(config);
+            string data = Path.Combine(SiteFixture.Web, "App_Data", "eftserver.xml");
+            try
+            {
+                site.Restart(() => File.WriteAllText(config, original.Replace("\"SiteName\" value=\"MySite\"", "\"SiteName\" value=\"Nowhere\"")));
+                Assert.Contains("<li>EFT Site &#39;Nowhere&#39; doesn&#39;t exist in EFT Server.</li>", site.Get("sendmail.aspx"));
+
+                site.Restart(() => File.WriteAllText(config, original.Replace("\"SetFromFieldWithEmail\" value=\"false\"", "\"SetFromFieldWithEmail\" value=\"true\"")));
+                string error = site.Get("sendmail.aspx");
+                Assert.Contains("An error has occurred", error);
+                Assert.Contains("unable to retrieve your e-mail address", error);
+            }
+            finally
+            {
+                site.Restart(() => File.WriteAllText(config, original));
+            }
+
+            XDocument server = XDocument.Load(data);
+            server.Root.SetAttributeValue("trialStarted", DateTime.Today.AddDays(-31).ToString("yyyy-MM-dd"));
+            server.Save(data);
+            try { Assert.Contains("Trial ended", site.Get("sendmail.aspx")); }
+            finally
+            {
+                server = XDocument.Load(data);
+                server.Root.SetAttributeValue("trialStarted", DateTime.Today.ToString("yyyy-MM-dd"));
+                server.Save(data);
+            }
+        }
+
         /// <summary>The send from the page, in headless Chromium driven by playwright-core.</summary>
         [Fact]
         public void SendFromThePageInChromium()

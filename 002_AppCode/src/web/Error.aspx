@@ -7,4 +7,5 @@
 </script>
 <asp:Content ContentPlaceHolderID="cphCenter" runat="server">
     <h2>An error has occurred</h2>
+    <p><%= HttpUtility.HtmlEncode(Convert.ToString(Session["Error"])) %></p>
 </asp:Content>
