@@ -173,13 +173,13 @@ namespace CaldaVel.EFTServices
         /// <summary>The end of the module's trial; the trial starts the first time the server is asked.</summary>
         public DateTime GetTrialExpirationDate(string module)
         {
-            DateTime started = DateTime.Today;
-            Store.Update(root =>
+            string started = Store.Read(root => (string)root.Attribute("trialStarted"));
+            if (started == null)
             {
-                if (root.Attribute("trialStarted") == null) root.SetAttributeValue("trialStarted", DateTime.Today.ToString("yyyy-MM-dd"));
-                started = DateTime.Parse((string)root.Attribute("trialStarted"));
-            });
-            return started.AddDays(TrialPeriodDays);
+                started = DateTime.Today.ToString("yyyy-MM-dd");
+                Store.Update(root => root.SetAttributeValue("trialStarted", started));
+            }
+            return DateTime.Parse(started).AddDays(TrialPeriodDays);
         }
     }
 

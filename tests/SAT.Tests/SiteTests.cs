@@ -122,7 +122,7 @@ namespace SAT.Tests
             Assert.Equal(new[] { "ann@example.com:0", "carl@example.com:1", "dora@example.com:2" },
                 site.Server.Descendants("email").Where(e => (string)e.Attribute("transaction") == id).Select(e => e.Attribute("address").Value + ":" + e.Attribute("type").Value));
 
-            Assert.Contains("Error Code 10030", site.Post("FinishAccount", FinishArgs(account)).Content.ReadAsStringAsync().Result);
+            HttpResponseMessageAssert.Fails(site.Post("FinishAccount", FinishArgs(account)), "Error Code 10030");
         }
 
         [Fact]
@@ -178,7 +178,7 @@ namespace SAT.Tests
             foreach (string page in new[] { "AccessDenied.aspx", "ExpiredVersion.aspx", "ConfigurationError.aspx" })
             {
                 string html = site.Get(page);
-                Assert.Contains("Secure Ad Hoc Transfer Module 3.1.1</title>".Replace("</title>", ""), html);
+                Assert.Contains("Secure Ad Hoc Transfer Module 3.1.1", html);
                 Assert.Contains("/jQuery/jQuery.js", html);
                 Assert.Contains("/assets/js/jqModal.js", html);
             }

@@ -43,12 +43,11 @@ namespace CaldaVel.EFTAdhoc.Common
         }
 
         /// <summary>
-        /// Writes to System.Diagnostics.Trace; the listener is set in web.config.
+        /// Writes to System.Diagnostics.Trace; the listener (and autoflush) is set in web.config.
         /// </summary>
         public static void Log(string message, LogLevelTypes level)
         {
             Trace.WriteLine(String.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, message), level.ToString());
-            Trace.Flush();
         }
 
         public static string Encode64(string data)
