@@ -8,7 +8,7 @@ WEB="$ROOT/002_AppCode/src/web"
 build() {
     cd "$ROOT"
     npm install --no-audit --no-fund --silent
-    mkdir -p "$WEB/jQuery"
+    mkdir -p "$WEB/jQuery" "$WEB/assets/css"
     cp node_modules/jquery/dist/jquery.js "$WEB/jQuery/jQuery.js"
     cp node_modules/jqmodal/jqModal.js "$WEB/assets/js/jqModal.js"
     cp node_modules/jqmodal/examples/jqModal.css "$WEB/assets/css/jqModal.css"
@@ -18,7 +18,8 @@ build() {
 start() {
     local port="${1:-${SAT_PORT:-8080}}"
     local fcgi=$((port + 1)) RUN="$ROOT/.run/$port"
-    [ -f "$WEB/bin/CaldaVel.SAT.Web.dll" ] && [ -f "$WEB/jQuery/jQuery.js" ] || build
+    # A build inside an && or || list would go on past a failed step (set -e is off there).
+    if [ ! -f "$WEB/bin/CaldaVel.SAT.Web.dll" ] || [ ! -f "$WEB/jQuery/jQuery.js" ]; then build; fi
     mkdir -p "$RUN/tmp"
     [ -f "$WEB/App_Data/eftserver.xml" ] || cp "$WEB/App_Data/eftserver.seed.xml" "$WEB/App_Data/eftserver.xml"
     cat > "$RUN/nginx.conf" <<CONF
@@ -75,7 +76,7 @@ stop() {
 
 case "${1:-}" in
     build) build ;;
-    test) build && dotnet test "$ROOT/tests/SAT.Tests/SAT.Tests.csproj" -nologo ;;
+    test) build; dotnet test "$ROOT/tests/SAT.Tests/SAT.Tests.csproj" -nologo ;;
     start) start "${2:-}" ;;
     stop) stop "${2:-}" ;;
     *) echo "usage: $0 build | test | start [PORT] | stop [PORT]" >&2; exit 2 ;;

@@ -183,6 +183,7 @@ namespace SAT.Tests
                 Assert.Contains("/assets/js/jqModal.js", html);
             }
             Assert.Contains("jQuery", site.Get("jQuery/jQuery.js").Substring(0, 200));
+            Assert.Contains(".jqmWindow", site.Get("assets/css/jqModal.css"));
         }
 
         [Fact]
