@@ -249,6 +249,7 @@ namespace SAT.Tests
             }
             string mail = Local.Mails(site.MailFolder).Single(m => m.Contains("To: " + to));
             Assert.Contains("From: bob@example.com", mail);
+            Assert.Contains("Cc: mary.jones@example.com", mail);
             Assert.Contains("notes.txt", mail);
         }
     }

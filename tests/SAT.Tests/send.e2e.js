@@ -1,4 +1,4 @@
-// Sends from sendmail.aspx in headless Chromium: node send.e2e.js URL TO. Exits 0 when the page reports the send.
+// Sends from sendmail.aspx in headless Chromium: node send.e2e.js URL TO, with a colleague's name in Cc. Exits 0 when the page reports the send.
 const { chromium } = require('playwright-core');
 const fs = require('fs'), os = require('os'), path = require('path');
 
@@ -17,6 +17,9 @@ const fs = require('fs'), os = require('os'), path = require('path');
         if ((await page.textContent('#StatusText')) !== 'Please enter the recipient in To.') throw new Error('an empty To was not refused');
         await page.fill('#FromTextBox', 'bob@example.com');
         await page.fill('#ToTextBox', to);
+        await page.fill('#CcTextBox', 'Mary Jones');
+        await page.press('#CcTextBox', 'Tab');
+        await page.waitForFunction(() => document.getElementById('CcTextBox').value === '(Mary Jones)', null, { timeout: 30000 });
         await page.fill('#SubjectTextBox', 'From the page');
         await page.setInputFiles('#FilesInput', file);
         await page.click('#SendButton');

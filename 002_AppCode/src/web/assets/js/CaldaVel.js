@@ -29,26 +29,42 @@ var SAT = {
         return true;
     },
 
+    // The smart e-mail boxes: GetDisplayEmail answers [id, addresses, display names]; the box shows the names,
+    // and the addresses are what the box's text stands for.
+    resolve: function (id) {
+        var text = $.trim($('#' + id).val());
+        if (text === '') return $.Deferred().resolve('');
+        return SAT.call('GetDisplayEmail', { id: id, email: text }).then(function (answer) {
+            $('#' + answer[0]).val(answer[2]);
+            return answer[1];
+        });
+    },
+
     status: function (text) {
         $('#StatusText').text(text);
     },
 
     send: function () {
         var form = {
-            From: $.trim($('#FromTextBox').val()), To: $.trim($('#ToTextBox').val()), Cc: $.trim($('#CcTextBox').val()),
-            Bcc: $.trim($('#BccTextBox').val()), Subject: $('#SubjectTextBox').val(), Body: $('#BodyTextBox').val(),
+            From: $.trim($('#FromTextBox').val()), To: $.trim($('#ToTextBox').val()), Subject: $('#SubjectTextBox').val(), Body: $('#BodyTextBox').val(),
             AllowUploads: $('#AllowUploadsCheckBox').is(':checked'), SendMeCopy: $('#SendMeCopyCheckBox').is(':checked'),
             Files: $.map($('#FilesInput')[0].files || [], function (file) { return file.name; }).join('|')
         };
         if (form.To === '') return SAT.status('Please enter the recipient in To.');
-        if ($('#EnableEmailFiltering').val() === 'true') {
-            var refused = $.grep(SAT.addresses(form.To + ';' + form.Cc + ';' + form.Bcc), function (address) { return !SAT.isValidDestinationDomain(address); });
-            if (refused.length > 0) return SAT.status('Files may not be sent to ' + refused.join(', ') + '.');
-        }
         var user, password;
         var failed = function (xhr) { SAT.status('The files could not be sent: ' + (xhr.responseText || xhr.statusText)); };
         SAT.status('Sending...');
-        SAT.call('isValidEmailAddress', { email: [form.From, form.To, form.Cc, form.Bcc].join(';') }).then(function (valid) {
+        $.when(SAT.resolve('ToTextBox'), SAT.resolve('CcTextBox'), SAT.resolve('BccTextBox')).then(function (to, cc, bcc) {
+            form.To = to; form.Cc = cc; form.Bcc = bcc;
+            if ($('#EnableEmailFiltering').val() === 'true') {
+                var refused = $.grep(SAT.addresses(form.To + ';' + form.Cc + ';' + form.Bcc), function (address) { return !SAT.isValidDestinationDomain(address); });
+                if (refused.length > 0) {
+                    SAT.status('Files may not be sent to ' + refused.join(', ') + '.');
+                    return $.Deferred(); // never settles: the send stops here
+                }
+            }
+            return SAT.call('isValidEmailAddress', { email: [form.From, form.To, form.Cc, form.Bcc].join(';') });
+        }).then(function (valid) {
             if (!valid) return $.Deferred().reject({ responseText: 'an address in From, To, Cc or Bcc is not valid.' });
             return SAT.call('GenerateUsername');
         }).then(function (name) {
@@ -76,3 +92,7 @@ var SAT = {
         }, failed);
     }
 };
+
+$(function () {
+    $('#ToTextBox, #CcTextBox, #BccTextBox').on('blur', function () { SAT.resolve(this.id); });
+});
