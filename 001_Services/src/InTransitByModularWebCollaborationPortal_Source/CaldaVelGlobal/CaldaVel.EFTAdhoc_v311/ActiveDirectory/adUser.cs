@@ -41,9 +41,23 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
             }
 
             using (DirectoryEntry root = new DirectoryEntry(ldapPath, ldapUserName, ldapPassword))
-            using (DirectorySearcher searcher = new DirectorySearcher(root, "(sAMAccountName=" + account + ")", new string[] { attribute }))
             {
-                SearchResult result = searcher.FindOne();
+                SearchResult result = null;
+                bool searched = false;
+
+                try
+                {
+                    using (DirectorySearcher searcher = new DirectorySearcher(root, "(sAMAccountName=" + account + ")", new string[] { attribute }))
+                    {
+                        result = searcher.FindOne();
+                        searched = true;
+                    }
+                }
+                catch (NullReferenceException) when (searched)
+                {
+                    // Mono's LDAP client (Novell.Directory.Ldap) can throw here while the searcher unbinds: its reader
+                    // thread clears the reader field that Connection.shutdown reads twice. The search is complete by then.
+                }
 
                 if (result == null || result.Properties[attribute].Count == 0)
                 {
