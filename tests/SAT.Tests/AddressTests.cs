@@ -31,7 +31,11 @@ namespace SAT.Tests
         [InlineData("", "bad.com", "ann@good.com", true)]
         [InlineData("good.com", "*", "ann@good.com,bob@good.com", true)]
         [InlineData("good.com", "*", "ann@other.com", false)]
-        [InlineData("good.com", "bad.com", "ann@bad.com", true)]
+        [InlineData("good.com", "*", "ann@good.com.other.org", false)]
+        [InlineData("good.com", "", "ann@other.com", false)]
+        [InlineData("good.com", "bad.com", "ann@other.com", false)]
+        [InlineData("good.com", "*", "ann@Mail.Good.com", true)]
+        [InlineData("*", "bad.com", "ann@notbad.com", true)]
         public void DestinationDomainFilter(string whiteList, string blackList, string addresses, bool allowed)
         {
             using (Local.Setting("EnableEmailFiltering", "true"))

@@ -85,6 +85,21 @@ namespace SAT.Tests
         }
 
         [Fact]
+        public void PasswordToTheSenderIsNotCopied()
+        {
+            string[] account = FinishedAccount();
+            using (Local.Setting("EmailBehavior", "UsernameToRecipientAndPasswordToSender"))
+            {
+                CaldaVel.EFTAdhoc.Services.EFTAdhoc.sendEmailNotifications(account[0], account[1], "ann@example.com", "bob@example.com", "carl@example.com",
+                    "dora@example.com", "Hello", "Notes", false, false, new System.Collections.Generic.List<CaldaVel.EFTAdhoc.Services.EFTFileInfo>());
+            }
+            string[] mails = Local.Mails().ToArray();
+            Assert.Contains("Cc: carl@example.com", mails[0]);
+            Assert.DoesNotContain("carl@", mails[1]);
+            Assert.DoesNotContain("dora@", mails[1]);
+        }
+
+        [Fact]
         public void SendMeCopyCopiesTheSender()
         {
             string[] account = FinishedAccount();

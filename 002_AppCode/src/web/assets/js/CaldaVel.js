@@ -20,13 +20,17 @@ var SAT = {
     // The rules of EFTAdhoc.isValidDestinationDomain, with the filter fields that the page holds.
     isValidDestinationDomain: function (address) {
         var whiteList = $.trim($('#WhiteListDestinationDomain').val()), blackList = $.trim($('#BlackListDestinationDomain').val());
-        var listed = function (list) {
-            return $.grep(list.split(/[,;]/), function (domain) { return address.toLowerCase().indexOf($.trim(domain)) >= 0; }).length > 0;
+        var domain = '.' + $.trim(address.substring(address.lastIndexOf('@') + 1)).toLowerCase();
+        var listed = function (list) { // the address's domain is a listed domain or one of its subdomains
+            return $.grep(list.split(/[,;]/), function (entry) {
+                entry = $.trim(entry).replace(/^@/, '');
+                return entry !== '' && domain.slice(-entry.length - 1) === '.' + entry;
+            }).length > 0;
         };
         if ((whiteList === '*' || whiteList === '') && blackList === '') return true;
         if (whiteList === '*' || whiteList === '') return !listed(blackList);
         if (blackList === '*') return listed(whiteList);
-        return true;
+        return !listed(blackList) && listed(whiteList);
     },
 
     // The smart e-mail boxes: GetDisplayEmail answers [id, addresses, display names]; the box shows the names,

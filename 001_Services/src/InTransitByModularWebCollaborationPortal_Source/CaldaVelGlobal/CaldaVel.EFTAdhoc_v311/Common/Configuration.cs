@@ -63,6 +63,8 @@ namespace CaldaVel.EFTAdhoc.Common
             public static int PasswordEmailOffset { get { return GetInt("PasswordEmailOffset"); } }
             public static EmailBehaviorTypes EmailBehavior { get { return GetEnum<EmailBehaviorTypes>("EmailBehavior"); } }
             public static bool LockFromField { get { return GetBool("LockFromField"); } }
+            /// <summary>The role a user must be in to send, when the role manager is enabled.</summary>
+            public static string SecureRole { get { return Get("SecureRole"); } }
             /// <summary>AND or OR: how UploadPermissionMask is combined with DefaultPermissionMask when uploads are allowed.</summary>
             public static string PermissionOperator { get { return Get("PermissionOperator"); } }
 

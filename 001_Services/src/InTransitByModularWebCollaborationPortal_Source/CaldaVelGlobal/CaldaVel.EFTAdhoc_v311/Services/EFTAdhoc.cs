@@ -66,7 +66,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
             if (Roles.Enabled)
             {
-                isSecureRole = Roles.IsUserInRole(currentUser.Name);
+                isSecureRole = Roles.IsUserInRole(currentUser.Name, Common.Configuration.Adhoc.SecureRole);
             }
             else
             {
@@ -175,7 +175,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
                 foreach (string DomainBlackListed in BL.Split(new char[] { ',', ';' }))
                 {
-                    if (emailAddress.Contains(DomainBlackListed.Trim()))
+                    if (isListedDomain(emailAddress, DomainBlackListed))
                     {
                         return false;
                     }
@@ -187,14 +187,24 @@ namespace CaldaVel.EFTAdhoc.Services
             {
                 foreach (string DomainWhiteListed in WL.Split(new char[] { ',', ';' }))
                 {
-                    if (emailAddress.Contains(DomainWhiteListed.Trim()))
+                    if (isListedDomain(emailAddress, DomainWhiteListed))
                     {
                         return true;
                     }
                 }
                 return false;
             }
-            return true;
+            return !BL.Split(new char[] { ',', ';' }).Any(d => isListedDomain(emailAddress, d)) && WL.Split(new char[] { ',', ';' }).Any(d => isListedDomain(emailAddress, d));
+        }
+
+        /// <summary>
+        /// True when the address's domain is the listed domain or one of its subdomains.
+        /// </summary>
+        static private bool isListedDomain(string emailAddress, string listedDomain)
+        {
+            string domain = "." + emailAddress.Substring(emailAddress.LastIndexOf('@') + 1).Trim().ToLower();
+            listedDomain = listedDomain.Trim().TrimStart('@').ToLower();
+            return listedDomain != "" && domain.EndsWith("." + listedDomain);
         }
 
         /// <summary>
@@ -658,12 +668,12 @@ namespace CaldaVel.EFTAdhoc.Services
                                     MessageBody = mail.GetMailContentFromTemplate(Common.Configuration.MailContent.PasswordMessageTemplate);
                                     if (Common.Configuration.Adhoc.PasswordEmailOffset == 0)
                                     {
-                                        mail.SendMessage(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody, SendMeCopy, false);
+                                        mail.SendMessage(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody, SendMeCopy, false);
                                     }
                                     else
                                     {
 
-                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody.ToString(), SendMeCopy, false);
+                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody.ToString(), SendMeCopy, false);
                                     }
 
                                     break;
@@ -739,12 +749,12 @@ namespace CaldaVel.EFTAdhoc.Services
                                     MessageBody = mail.GetMailContentFromTemplate(Common.Configuration.MailContent.PasswordMessageTemplateTextPlain);
                                     if (Common.Configuration.Adhoc.PasswordEmailOffset == 0)
                                     {
-                                        mail.SendMessage(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody, SendMeCopy, false);
+                                        mail.SendMessage(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody, SendMeCopy, false);
                                     }
                                     else
                                     {
 
-                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody.ToString(), SendMeCopy, false);
+                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody.ToString(), SendMeCopy, false);
                                     }
 
                                     break;
