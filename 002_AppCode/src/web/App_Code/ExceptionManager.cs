@@ -22,7 +22,7 @@ public class ExceptionManager
 
         sb.Append("<h2>" + rm.GetString("ModalExceptionHeading") + "</h2><ul>");
 
-        sb.Append("<li>" + e.Message + "</li>");
+        sb.Append("<li>" + HttpUtility.HtmlEncode(e.Message) + "</li>");
 
         try
         {

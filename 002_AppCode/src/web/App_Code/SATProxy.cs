@@ -20,6 +20,7 @@ public class SATBasic : ISATBasic
         return EFTAdhoc.GenerateTemporaryAccount();
     }
 
+    [PrincipalPermission(SecurityAction.Demand, Authenticated = true)]
     public String GeneratePassword(String username)
     {
         return EFTAdhoc.GeneratePassword(username);
