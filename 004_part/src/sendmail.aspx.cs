@@ -92,7 +92,7 @@ public class sendmail : System.Web.UI.Page
 
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
         {
 
                 GlobalFunction.Log(String.Format("Failed to load startup page Error: {0} \n\n\n StackTrace: {1}", ex.Message, ex.StackTrace), LogLevelTypes.Error);
