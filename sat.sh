@@ -3,7 +3,7 @@
 # start serves the site on 127.0.0.1 through nginx and mono-fastcgi-server4 (default port 8080).
 set -euo pipefail
 ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
-WEB="$ROOT/002_AppCode/src/web"
+WEB="$ROOT/src/web"
 
 build() {
     cd "$ROOT"

@@ -118,7 +118,7 @@ namespace SAT.Tests
     {
         public const int Port = 18080;
         public static readonly string Root = FindRoot();
-        public static readonly string Web = Path.Combine(Root, "002_AppCode", "src", "web");
+        public static readonly string Web = Path.Combine(Root, "src", "web");
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/"), Timeout = TimeSpan.FromMinutes(2) };
 
         public SiteFixture()
