@@ -53,7 +53,7 @@ public class App_Master_Default : System.Web.UI.MasterPage {
         const string MODAL_JS_FILE = "~/assets/js/jqModal.js";
         const string OUR_JS_FILE = "~/assets/js/CaldaVel.js";
         const string TYPE_TAG = "type";
-        const string STYLE_TAG = "rel";
+        const string REL_TAG = "rel";
         const string STYLESHEET = "stylesheet";
         const string MEDIA_TAG = "media";
         const string SRC_TAG = "src";
@@ -65,7 +65,7 @@ public class App_Master_Default : System.Web.UI.MasterPage {
         var link = new HtmlGenericControl();
         link.TagName = LINK_ELEMENT;
         link.Attributes.Add(TYPE_TAG, CSS_MIME_TYPE);
-        link.Attributes.Add(STYLE_TAG, STYLESHEET);
+        link.Attributes.Add(REL_TAG, STYLESHEET);
         link.Attributes.Add(MEDIA_TAG, CSS_MEDIA_TYPE);
         link.Attributes.Add(HREF_TAG, Page.ResolveUrl(CSS_FILE));
         Page.Header.Controls.Add(link);

@@ -136,8 +136,8 @@ public class sendmail : System.Web.UI.Page
     }
     public static string GetEFTAdhocVersionNumber()
     {
-        System.Reflection.Assembly appCodeAssembly = System.Reflection.Assembly.Load("Caldavel.EFTAdhoc");
-        string version = appCodeAssembly.GetName().Version.ToString();
+        System.Reflection.Assembly eftAdhocAssembly = System.Reflection.Assembly.Load("Caldavel.EFTAdhoc");
+        string version = eftAdhocAssembly.GetName().Version.ToString();
         return version.Split('.')[0] + "." + version.Split('.')[1];
     }
     #endregion

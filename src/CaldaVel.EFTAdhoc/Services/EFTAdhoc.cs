@@ -446,7 +446,7 @@ namespace CaldaVel.EFTAdhoc.Services
         /// <returns>True if the Administrator was notified.</returns>
         public static Boolean ReportProblem(string data)
         {
-            Boolean error = false;
+            Boolean notified = false;
 
             Monitor.Enter(COMLock);
 
@@ -473,7 +473,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 //El mensaje es enviado al administrador del Portal, este usua los mismos datos de envio de email.
                 mail.SendMessage(Common.Configuration.Adhoc.SystemEmail, Common.Configuration.Adhoc.AdminsitratorEmail, "", "", "SAT Error Report system", MessageBody, false, false);
 
-                error = true;
+                notified = true;
                 Common.GlobalFunction.Log("END -> ReportProblem", Common.LogLevelTypes.Events);
             }
             finally
@@ -481,7 +481,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 Monitor.Exit(COMLock);
             }
 
-            return error;
+            return notified;
         }
 
         /// <summary>

@@ -35,12 +35,12 @@ public class ExceptionManager
 
         try
         {
-            ConfigurationHelper cof = new ConfigurationHelper();
+            ConfigurationHelper configuration = new ConfigurationHelper();
 
             // Attempt to write to the configured error log. If the user
             // does not have write access to the file, the error is
             // reported and the user is allowed to continue.
-            File.AppendAllText(SafeMapPath(cof.ErrorLogPath),
+            File.AppendAllText(SafeMapPath(configuration.ErrorLogPath),
                                DateTime.Now.ToString() + "\t\t" + e.ToString() + "\r\n\r\n");
         }
         catch

@@ -82,9 +82,9 @@ public class SATBasic : ISATBasic
         
         String[] dataReturn = new String[3];
         dataReturn[0] = id;
-        // get the friendly name part for the id
-        dataReturn[1] = EFTAdhoc.GetFriendlyName(email)[1];
         // get the actual email for the id
+        dataReturn[1] = EFTAdhoc.GetFriendlyName(email)[1];
+        // get the friendly name part for the id
         dataReturn[2] = EFTAdhoc.GetFriendlyName(email)[0];
         return dataReturn;
     }
