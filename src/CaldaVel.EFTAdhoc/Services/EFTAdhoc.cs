@@ -636,7 +636,7 @@ namespace CaldaVel.EFTAdhoc.Services
                                     else
                                     {
 
-                                        mail.SendMessageAsync(From, To, Cc, Bcc, Subject, MessageBody.ToString(), SendMeCopy,false);
+                                        mail.SendMessageAsync(From, To, Cc, Bcc, Subject, MessageBody, SendMeCopy,false);
                                     }
                                     break;
 
@@ -654,7 +654,7 @@ namespace CaldaVel.EFTAdhoc.Services
                                     else
                                     {
 
-                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody.ToString(), SendMeCopy,false);
+                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody, SendMeCopy,false);
                                     }
 
                                     break;
@@ -673,7 +673,7 @@ namespace CaldaVel.EFTAdhoc.Services
                                     else
                                     {
 
-                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody.ToString(), SendMeCopy, false);
+                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody, SendMeCopy, false);
                                     }
 
                                     break;
@@ -717,7 +717,7 @@ namespace CaldaVel.EFTAdhoc.Services
                                     else
                                     {
 
-                                        mail.SendMessageAsync(From, To, Cc, Bcc, Subject, MessageBody.ToString(), SendMeCopy,false);
+                                        mail.SendMessageAsync(From, To, Cc, Bcc, Subject, MessageBody, SendMeCopy,false);
                                     }
                                     break;
 
@@ -735,7 +735,7 @@ namespace CaldaVel.EFTAdhoc.Services
                                     else
                                     {
 
-                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody.ToString(), SendMeCopy,false);
+                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, Cc, Bcc, Subject, MessageBody, SendMeCopy,false);
                                     }
 
                                     break;
@@ -754,7 +754,7 @@ namespace CaldaVel.EFTAdhoc.Services
                                     else
                                     {
 
-                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody.ToString(), SendMeCopy, false);
+                                        mail.SendMessageAsync(Common.Configuration.Adhoc.SystemEmail, From, "", "", Subject, MessageBody, SendMeCopy, false);
                                     }
 
                                     break;
@@ -1019,9 +1019,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
             try
             {
-                String TemporaryLogin;
-                TemporaryLogin = Common.GlobalFunction.rndPasswd((int)Common.Configuration.Adhoc.TempUserNameLength, ((int)Common.Configuration.Adhoc.TempUserNameLength / 4), 0, 0, 0, false);
-                return TemporaryLogin;
+                return Common.GlobalFunction.rndPasswd(Common.Configuration.Adhoc.TempUserNameLength, Common.Configuration.Adhoc.TempUserNameLength / 4, 0, 0, 0, false);
 
             }
             finally
@@ -1095,8 +1093,6 @@ namespace CaldaVel.EFTAdhoc.Services
 
                     CaldaVel.EFTServices.User eftUser;
                     DateTime expirationdate;
-                    String FullNameValue;
-                    FullNameValue = "(STATE=0)";
 
                     eftUser = new CaldaVel.EFTServices.User(Common.Configuration.Adhoc.SiteName, TemporaryUserName);
                     eftUser.UserSettingTemplate = Common.Configuration.Adhoc.SettingsLevel;
@@ -1106,7 +1102,7 @@ namespace CaldaVel.EFTAdhoc.Services
                     eftUser.Expire.Inherited = false;
                     eftUser.Expire.Value = true;
                     eftUser.ExpirationDate = expirationdate;
-                    eftUser.FullName = FullNameValue;
+                    eftUser.FullName = "(STATE=0)";
                     if (eftSettingsLevel.HasHomeFolder == true)
                     {
                         eftUser.HomeFolder = eftSettingsLevel.HomeFolder + TemporaryUserName;
@@ -1333,9 +1329,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 {
                     try
                     {
-                        System.Guid guidMsg = new System.Guid();
-                        guidMsg = System.Guid.NewGuid();
-                        string strMsgID = guidMsg.ToString().ToUpper();
+                        string strMsgID = System.Guid.NewGuid().ToString().ToUpper();
 
                         Server.AuditSATTransaction(strMsgID, Common.GlobalFunction.escapeDatabaseString(strFrom), Common.GlobalFunction.escapeDatabaseString(strSubject),
                                   Common.GlobalFunction.escapeDatabaseString(strBody), Common.GlobalFunction.escapeDatabaseString(strUserName), Common.GlobalFunction.escapeDatabaseString(strPassword),
